@@ -348,8 +348,7 @@ namespace Lordalix
             }
             catch (TimeoutException tex)
             {
-                // The exception message is appended directly after "Timeout" with no separator.
-                prtg = new Xml.Prtg("Timeout" + tex.Message, true);
+                prtg = new Xml.Prtg("Timeout " + tex.Message, true);
                 Console.WriteLine(prtg.ToString());
             }
             catch (NetApp.Manage.NaAuthException ex)
