@@ -308,7 +308,8 @@ namespace Lordalix
                 }
 
                 // bei erstem Start sind die Werte bei 0
-                if (setting.GetCounter<long>(PROC_BUSY) > 0 && setting.GetCounter<long>(ELAPSED_TIME) > 0)
+                if (setting.GetCounter<long>(PROC_BUSY) > 0 && setting.GetCounter<long>(ELAPSED_TIME) > 0
+                    && proc_busy >= setting.GetCounter<double>(PROC_BUSY) && elapsed > setting.GetCounter<double>(ELAPSED_TIME))
                 {
 
                     double proc_busy_old = setting.GetCounter<double>(PROC_BUSY);

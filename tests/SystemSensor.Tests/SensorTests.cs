@@ -112,6 +112,11 @@ namespace SystemSensor.Tests
             EditState(">200000000000000000<", ">200000001000000000<");
             // 100 * (3E+9 / 1E+9 / 4 processors)
             Assert.Equal("75", Channels(RunSensor())["CPU"]);
+
+            // After a reboot the counters restart below the cached ones: no CPU channel this run.
+            EditState(">150000003000000000<", ">3000000000<");
+            EditState(">200000001000000000<", ">1000000000<");
+            Assert.DoesNotContain("CPU", Channels(RunSensor()).Keys);
         }
 
         [Fact]
